@@ -1,6 +1,6 @@
 namespace Dalsavan.RFID.HF 
 {
-    internal interface IReader
+    public partial interface IReader
     {
         bool IsOpen { get; }
         

@@ -3,7 +3,7 @@ namespace Dalsavan.RFID.HF
     /// <summary>
     /// All timeouts are in milliseconds.
     /// </summary>
-    public interface IReader
+    public partial interface IReader
     {
         int CommandLongTimeout
         {
@@ -22,8 +22,6 @@ namespace Dalsavan.RFID.HF
             get;
             set;
         }
-
-        void Close();
 
         byte[] FieldPowerOff();
 

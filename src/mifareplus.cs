@@ -152,7 +152,7 @@ namespace Dalsavan.RFID.HF
 			}
 
 			// Rotates RndB by Length-1 positions before sending it back with RndA.
-			byte[] rndArotated = Aes.Rotate (RndB, RndB.Length - 1);
+			byte[] rndArotated = Tool.Rotate (RndB, RndB.Length - 1);
 			byte[] cipher = Tool.Concenate (RndA, rndArotated);
 			cipher = this.EncryptAes (Kx, cipher);
 
@@ -249,7 +249,7 @@ namespace Dalsavan.RFID.HF
 			data.CopyTo (RndA, 0);
 			// Undoes the card's one-byte rotation so the result can be compared with the RndA that
 			// was sent.
-			RndA = Aes.Rotate(RndA, 1);
+			RndA = Tool.Rotate(RndA, 1);
 			return true;
 		}
 
@@ -608,7 +608,7 @@ namespace Dalsavan.RFID.HF
 			Array.Copy (data, 20, PICCcap2, 0, 6);
 			Array.Copy (data, 26, PCDcap2, 0, 6);
 			// The card sends RndA rotated by one byte. This rotation restores it for comparison.
-			RndA = Aes.Rotate(RndA, 1);
+			RndA = Tool.Rotate(RndA, 1);
 			return true;
 		}
 
