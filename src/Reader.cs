@@ -360,7 +360,7 @@ public abstract class Reader : IDisposable,IReader
                     return;
                 }
                 System.IO.TextWriter stream = new System.IO.StreamWriter("debug.txt", true);
-                int p = 0;
+                int p = -1;
                 while((p = s.IndexOf("\n", p + 1, StringComparison.Ordinal))>=0)
                 {
                     s = s.Insert(p, "\r");
