@@ -107,7 +107,7 @@ namespace Dalsavan.RFID.HF
 				return new byte[0];
 			} else if (!Tool.ArrayEqual (RndAReceived, RndA)) {
 				return new byte[0];
-			} else if (!Tool.ArrayEqual (PCDcap2Received, PCDcap2)) {
+			} else if (!Tool.ArrayEqual (PCDcap2Received, Tool.Resize (PCDcap2, 0, 6))) {
 				return new byte[0];
 			}
 

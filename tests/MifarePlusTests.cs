@@ -52,6 +52,9 @@ namespace Dalsavan.RFID.HF.Tests
                 byte[] wrong = card.FirstAuthenticate(new byte[16], 0x40, 0x07, PcdCap2);
                 Assert.True(wrong.Length == 0 || Status(wrong) != 0x90);
                 Assert.Equal(0x90, Status(card.FirstAuthenticate(Key, 0x40, 0x07, PcdCap2)));
+                card.WritePlainMacOnResponseMacOnCommand(4, Data);
+                Assert.Equal(0x90, Status(card.FirstAuthenticate(Key, 0x40, 0x07)));
+                Assert.Equal(Data, card.ReadPlainMacOnResponseMacOnCommand(4, 1).Skip(3).Take(16));
             }
         }
 
