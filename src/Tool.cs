@@ -199,7 +199,7 @@ namespace Dalsavan.RFID.HF
             // enough.
             byte[] hex = new byte[Ascii.Length];
             // Current Position in Array
-            byte arrayPos = 0;
+            int arrayPos = 0;
             byte k = 0;
             byte c = 0;
             bool isFirstDigit = true;
