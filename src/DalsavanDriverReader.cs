@@ -77,6 +77,8 @@ namespace Dalsavan.RFID.HF
         private static extern bool ReadFile(IntPtr hFile, byte[] lpBuffer, int nNumberOfBytesToRead, ref int lpNumberOfBytesRead, int lpOverlapped);
         [DllImport("coredll.dll", EntryPoint="FindFirstDevice", SetLastError=true)]
         private static extern IntPtr FindFirstDevice(DeviceSearchType searchType, IntPtr searchParam, ref DEVMGR_DEVICE_INFORMATION pdi);
+        [DllImport("coredll.dll", EntryPoint="FindClose")]
+        private static extern bool FindClose(IntPtr hFindFile);
         [DllImport("coredll.dll", EntryPoint = "GetLastError", SetLastError = true)]
         private static extern int GetLastError();
 
@@ -356,9 +358,11 @@ namespace Dalsavan.RFID.HF
             IntPtr pSearchParam = Marshal.StringToBSTR(searchParamString);
 
             GetLastError();
-            if (FindFirstDevice(DeviceSearchType.DeviceSearchByDeviceName, pSearchParam, ref di).ToInt32() == INVALID_HANDLE_VALUE)
+            IntPtr hSearch = FindFirstDevice(DeviceSearchType.DeviceSearchByDeviceName, pSearchParam, ref di);
+            Marshal.FreeBSTR(pSearchParam);
+            if (hSearch.ToInt32() == INVALID_HANDLE_VALUE)
             {
-                int error = GetLastError();
+                int error = Marshal.GetLastWin32Error();
                 // Error 0x12 counts as "no such device" and gives IntPtr.Zero. Any other error
                 // throws.
                 if (error == 0x12)
@@ -366,6 +370,7 @@ namespace Dalsavan.RFID.HF
 
                 throw new Exception("Search failure! Error " + error + ".\r\nUse this template 'COM*' to search serial device.");
             }
+            FindClose(hSearch);
             return di.hDevice;
         }
 

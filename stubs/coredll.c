@@ -5,7 +5,9 @@
  * CreateFile("RFDn:") opens it raw; ReadFile waits for the bytes asked for, or returns zero
  * bytes after a short wait when nothing comes, as an idle I2C read does; WriteFile writes;
  * CloseHandle closes; FindFirstDevice(by device name "RFDn") finds the device when its pty
- * exists and otherwise fails with last error 0x12 (no more files). */
+ * exists and otherwise fails with last error 0x12 (no more files), kept in errno as well, where
+ * Mono saves it for SetLastError; FindClose ends a search that FindFirstDevice opened. */
+#include <errno.h>
 #include <fcntl.h>
 #include <poll.h>
 #include <stdint.h>
@@ -27,7 +29,7 @@ struct device_information {
     char szBusName[260];
 };
 
-static int last_error;
+static int last_error, open_searches;
 
 /* The pty of device name "RFDn" or "RFDn:", or NULL. */
 static const char *device_path(const char *name)
@@ -90,12 +92,20 @@ intptr_t FindFirstDevice(int search_type, const uint16_t *search_param, struct d
         name[i] = (char)search_param[i];
     const char *path = device_path(name);
     if (!path || access(path, R_OK | W_OK) != 0) {
-        last_error = 0x12;
+        errno = last_error = 0x12;
         return INVALID_HANDLE_VALUE;
     }
     snprintf(info->szLegacyName, sizeof info->szLegacyName, "%.4s:", name);
     snprintf(info->szDeviceName, sizeof info->szDeviceName, "%s", name);
     info->hDevice = info->hParentDevice = 1;
+    return ++open_searches;
+}
+
+int FindClose(intptr_t search)
+{
+    if (search == INVALID_HANDLE_VALUE || open_searches == 0)
+        return 0;
+    open_searches--;
     return 1;
 }
 
