@@ -103,9 +103,9 @@ public abstract class Reader : IDisposable,IReader
             // An empty payload sends nothing but still waits for a reply frame.
             if (sendBuffer.Length>0)
             {
-                bool isGoldCard;
+                bool isSleepCommand;
                 // Only the exact two-byte payload 'd','s' matches.
-                isGoldCard= sendBuffer.Length == 2  && (sendBuffer[0] == 'd' && sendBuffer[1] == 's');
+                isSleepCommand= sendBuffer.Length == 2  && (sendBuffer[0] == 'd' && sendBuffer[1] == 's');
                 if(_isSleeping) 
                 {
                     // The flag is cleared before the recursive 'v' call, otherwise that call would
@@ -120,14 +120,14 @@ public abstract class Reader : IDisposable,IReader
                     } 
                     // A second 'd','s' while sleeping only wakes the reader, returns empty, and
                     // leaves the flag cleared.
-                    if(isGoldCard) 
+                    if(isSleepCommand) 
                     {
                         return new byte[0]; 
                     }
                 }
                 // This command gets no reply frame, and the next command must first wake the
                 // reader.
-                if(isGoldCard)          
+                if(isSleepCommand)          
                 {
                     expectResponse=false;
                     _isSleeping= true;
@@ -181,7 +181,7 @@ public abstract class Reader : IDisposable,IReader
         Array.Copy(CRLF, 0, buf, slen, CRLF.Length);
         buf = Tool.Resize(buf, 0, slen + CRLF.Length);
         Write(buf, 0, buf.Length);
-        string str = "Send: <" + Dalsavan.RFID.HF.Tool.ConvertHexArrayToHexString(Dalsavan.RFID.HF.Tool.Resize(buf, 0, slen), " ") + ">";
+        string str = "Send: <" + Tool.ConvertHexArrayToHexString(Tool.Resize(buf, 0, slen), " ") + ">";
         FilePrint(str + "\n");
     }
     // Receive one Line (terminated with CRLF)
@@ -196,7 +196,7 @@ public abstract class Reader : IDisposable,IReader
         }
         else
         {
-            string str = "Receive: <" + Dalsavan.RFID.HF.Tool.ConvertHexArrayToHexString(Dalsavan.RFID.HF.Tool.Resize(buf, 0, count), " ") + ">";
+            string str = "Receive: <" + Tool.ConvertHexArrayToHexString(Tool.Resize(buf, 0, count), " ") + ">";
             FilePrint(str + "\n");
             count -= 2;
             for (int i = 0; i < count; i++)
@@ -223,8 +223,8 @@ public abstract class Reader : IDisposable,IReader
             buf[2] = (byte)slen;
             Array.Copy(sbuf, 0, buf, 3, slen);
             // Index slen + 3 holds the BCC and slen + 4 holds ETX.
-            buf[slen + 3 + 2 - 2] = Bcc(buf, 1, slen + 2);
-            buf[slen + 3 + 2 - 1] = ETX;
+            buf[slen + 3] = Bcc(buf, 1, slen + 2);
+            buf[slen + 4] = ETX;
             Write(buf, 0, slen + 5);
         }
         catch(Exception e)
