@@ -82,7 +82,7 @@ namespace Dalsavan.RFID.HF
         [DllImport("coredll.dll", EntryPoint = "GetLastError", SetLastError = true)]
         private static extern int GetLastError();
 
-        private IntPtr _hMsd = IntPtr.Zero;
+        private IntPtr _hDevice = IntPtr.Zero;
         private bool _isOpen = false;
         private readonly Queue<byte> _readBuffer = new Queue<byte>(4096);
         private uint _readTimeout = 1;
@@ -183,7 +183,7 @@ namespace Dalsavan.RFID.HF
 
                 int bytesWritten = 0;
 
-                bool success = WriteFile(_hMsd, writeBuffer, count, ref bytesWritten, 0);
+                bool success = WriteFile(_hDevice, writeBuffer, count, ref bytesWritten, 0);
                 if (!success)
                     throw new Exception("I2C error by writing data");
 
@@ -233,7 +233,7 @@ namespace Dalsavan.RFID.HF
 
             do
             {
-                success = ReadFile(_hMsd, dataBuffer, dataBuffer.Length, ref readBytes, 0);
+                success = ReadFile(_hDevice, dataBuffer, dataBuffer.Length, ref readBytes, 0);
                 if (!success)
                     throw new Exception("I2C error by reading STX data");
 
@@ -248,15 +248,15 @@ namespace Dalsavan.RFID.HF
                         firstZero = false;
                     }
                 }
-                if (dataBuffer[0] == 2)
+                if (dataBuffer[0] == STX)
                 {
                     break;
                 }
             } while ((DateTime.Now - start).CompareTo(timeout) < 0);
 
-            // No start byte (2) arrived before the timeout. The queue stays empty and the caller
+            // No start byte (STX) arrived before the timeout. The queue stays empty and the caller
             // sees 0 bytes.
-            if (dataBuffer[0] != 2)
+            if (dataBuffer[0] != STX)
                 return;
 
             int tryCount = 0;
@@ -266,7 +266,7 @@ namespace Dalsavan.RFID.HF
                 // The second header byte is the body length. A zero length is retried up to 10
                 // times, 1 ms apart.
                 dataBuffer = new byte[2];
-                success = ReadFile(_hMsd, dataBuffer, dataBuffer.Length, ref readBytes, 0);
+                success = ReadFile(_hDevice, dataBuffer, dataBuffer.Length, ref readBytes, 0);
                 if (!success)
                     throw new Exception(String.Format("I2C error by reading HEADER data (try: {0})", tryCount + 1));
 
@@ -280,36 +280,36 @@ namespace Dalsavan.RFID.HF
                 throw new Exception("Wrong header data");
 
             tryCount = 0;
-            // The body is the length plus 2 bytes, and its last byte must be the end marker 3. A
+            // The body is the length plus 2 bytes, and its last byte must be the end marker ETX. A
             // length of 4 gives 6 body bytes.
             byte[] body = new byte[dataBuffer[1] + 2];
 
             do
             {
-                success = ReadFile(_hMsd, body, body.Length, ref readBytes, 0);
+                success = ReadFile(_hDevice, body, body.Length, ref readBytes, 0);
                 if (!success)
                     throw new Exception(String.Format("I2C error by reading BODY data (try: {0})", tryCount + 1));
 
-                if (body[body.Length - 1] != 3)
+                if (body[body.Length - 1] != ETX)
                     Thread.Sleep(3);
 
                 tryCount++;
-            } while ((body[body.Length - 1] != 3 && tryCount < 10));
+            } while ((body[body.Length - 1] != ETX && tryCount < 10));
 
-            if (body[body.Length - 1] != 3)
+            if (body[body.Length - 1] != ETX)
                 throw new Exception("Wrong ETX");
 
             // The frame is the start byte, 2 header bytes and the body, so length + 5. A length of
             // 4 gives 9 bytes.
-            byte[] wholData = new byte[(int)dataBuffer[1] + 5];
+            byte[] frame = new byte[dataBuffer[1] + 5];
 
-            wholData[0] = 2;
-            Array.Copy(dataBuffer, 0, wholData, 1, dataBuffer.Length);
-            Array.Copy(body, 0, wholData, 3, body.Length);
+            frame[0] = STX;
+            Array.Copy(dataBuffer, 0, frame, 1, dataBuffer.Length);
+            Array.Copy(body, 0, frame, 3, body.Length);
 
-            for (uint i = 0; i < wholData.Length; i++)
+            for (uint i = 0; i < frame.Length; i++)
             {
-                _readBuffer.Enqueue(wholData[i]);
+                _readBuffer.Enqueue(frame[i]);
             }
         }
 
@@ -317,24 +317,24 @@ namespace Dalsavan.RFID.HF
         {
             // Share mode 0 asks for exclusive access, and OPEN_EXISTING fails if no RFDn device is
             // present.
-            _hMsd = CreateFile(String.Format("RFD{0}:", connectionNumber), GENERIC_EXECUTE, 0, IntPtr.Zero, OPEN_EXISTING, 0, IntPtr.Zero);
+            _hDevice = CreateFile(String.Format("RFD{0}:", connectionNumber), GENERIC_EXECUTE, 0, IntPtr.Zero, OPEN_EXISTING, 0, IntPtr.Zero);
 
-            if (_hMsd == (IntPtr)INVALID_HANDLE_VALUE)
+            if (_hDevice == (IntPtr)INVALID_HANDLE_VALUE)
                 throw new Exception("Error opening");
         }
 
         private void CloseDriver()
         {
             // Zero means not open, so calling Close twice does nothing.
-            if (_hMsd == IntPtr.Zero)
+            if (_hDevice == IntPtr.Zero)
                 return;
 
-            if (!CloseHandle(_hMsd))
+            if (!CloseHandle(_hDevice))
                 throw new Exception("Error closing");
 
             // The handle is cleared only after a successful close, so after a failure it is kept
             // and Close can be tried again.
-            _hMsd = IntPtr.Zero;
+            _hDevice = IntPtr.Zero;
         }
 
         private int GetConnectionNumber()
@@ -350,7 +350,7 @@ namespace Dalsavan.RFID.HF
             }
         }
 
-        private IntPtr ResearchDevice(string searchParamString)
+        private IntPtr SearchDevice(string searchParamString)
         {
             var di = new DEVMGR_DEVICE_INFORMATION();
             di.dwSize = (uint)Marshal.SizeOf(di);
@@ -414,7 +414,7 @@ namespace Dalsavan.RFID.HF
 
                 // The device search uses the name without the trailing colon, unlike the
                 // CreateFile path.
-                if (ResearchDevice(string.Format("RFD{0}", connectionNumber)) == IntPtr.Zero)
+                if (SearchDevice(string.Format("RFD{0}", connectionNumber)) == IntPtr.Zero)
                     throw new Exception("Dalsavan RFID Driver is not activated");
             }
         }
