@@ -11,12 +11,12 @@ namespace Dalsavan.RFID.HF
         /// <summary>
         /// Formats as lowercase hex with at least two digits, so 10 gives "0a" and 300 gives "12c".
         /// </summary>
-        static public String ConvertIntToAsciiString(int Int)
+        static public String ConvertIntToAsciiString(int value)
         {
             String str = "";
             try
             {
-                str = String.Format("{0:x2}", Int);
+                str = String.Format("{0:x2}", value);
             }
             catch (Exception)
             {
@@ -60,7 +60,6 @@ namespace Dalsavan.RFID.HF
                     String padding = new string('0', length * 2 - str.Length);
                     str = str + padding;
                 }
-                int l = str.Length;
                 for (int i = 0; i < length; i++)
                 {
                     byte b = Byte.Parse(str.Substring(2 * i, 2), System.Globalization.NumberStyles.HexNumber);
@@ -208,10 +207,10 @@ namespace Dalsavan.RFID.HF
                 k = c;
                 c = Ascii[i];
                 // Check if it is HEX Char ('0'..'9', 'A'...'F') according to RS232 code
-                if (isChar(c))
+                if (isHexChar(c))
                 {
                     // Check if previously the first digit was matched
-                    if (!isFirstDigit && isChar(k))
+                    if (!isFirstDigit && isHexChar(k))
                     {
                         string byteStr = Convert.ToString(Convert.ToChar(k)) + Convert.ToString(Convert.ToChar(c));
                         hex[arrayPos++] = Byte.Parse(byteStr.Substring(0, 2), System.Globalization.NumberStyles.HexNumber);
@@ -240,7 +239,7 @@ namespace Dalsavan.RFID.HF
         /// </summary>
         /// <param name="Ascii"></param>
         /// <returns></returns>
-        static private bool isChar(byte Ascii)
+        static private bool isHexChar(byte Ascii)
         {
             return ((Ascii >= '0' && Ascii <= '9') || (Ascii >= 'A' && Ascii <= 'F'));
         }
@@ -280,12 +279,12 @@ namespace Dalsavan.RFID.HF
             return result;
         }
         /// <summary>
-        /// Concenates two arrays
+        /// Concatenates two arrays
         /// </summary>
         /// <param name="arrayA"></param>
         /// <param name="arrayB"></param>
         /// <returns></returns>
-        static public byte[] Concenate(byte[] arrayA, byte[] arrayB)
+        static public byte[] Concatenate(byte[] arrayA, byte[] arrayB)
         {
             byte[] result = new byte[arrayA.Length + arrayB.Length];
             Array.Copy(arrayA, result, arrayA.Length);

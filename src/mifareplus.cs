@@ -153,12 +153,12 @@ namespace Dalsavan.RFID.HF
 
 			// Rotates RndB by Length-1 positions before sending it back with RndA.
 			byte[] rndArotated = Tool.Rotate (RndB, RndB.Length - 1);
-			byte[] cipher = Tool.Concenate (RndA, rndArotated);
+			byte[] cipher = Tool.Concatenate (RndA, rndArotated);
 			cipher = this.EncryptAes (Kx, cipher);
 
 			byte[] command = new byte[1];
 			command [0] = 0x72;
-			cipher = Tool.Concenate (command, cipher);
+			cipher = Tool.Concatenate (command, cipher);
 			return TCLAPDUWrapper (cipher);
 		}
 
@@ -645,13 +645,13 @@ namespace Dalsavan.RFID.HF
 			if (RndALo11To5Xor.Length <= 0 || RndAHi0To5Xor.Length <= 0) {
 				return false;
 			}
-			Kenc = Tool.Concenate (RndALo11, RndBLo11);
-			Kenc = Tool.Concenate (Kenc, RndALo11To5Xor);
-			Kenc = Tool.Concenate (Kenc, new byte[]{ 0x11 });
+			Kenc = Tool.Concatenate (RndALo11, RndBLo11);
+			Kenc = Tool.Concatenate (Kenc, RndALo11To5Xor);
+			Kenc = Tool.Concatenate (Kenc, new byte[]{ 0x11 });
 
-			Kmac = Tool.Concenate (RndALo7, RndBLo7);
-			Kmac = Tool.Concenate (Kmac, RndAHi0To5Xor);
-			Kmac = Tool.Concenate (Kmac, new byte[]{ 0x22 });
+			Kmac = Tool.Concatenate (RndALo7, RndBLo7);
+			Kmac = Tool.Concatenate (Kmac, RndAHi0To5Xor);
+			Kmac = Tool.Concatenate (Kmac, new byte[]{ 0x22 });
 			Kenc = this.EncryptAes (Kx, Kenc);
 			Kmac = this.EncryptAes (Kx, Kmac);
 			return true;
