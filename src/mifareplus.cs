@@ -7,13 +7,13 @@ namespace Dalsavan.RFID.HF
 	/// Adds AES sign-in, session keys and MAC-protected block access to the base reader class. All
 	/// session state lives in Sessiondata and is cleared on every first sign-in.
 	/// </summary>
-	public class MifarePlus : Dalsavan.RFID.HF.MifareClassic
+	public class MifarePlus : MifareClassic
 	{
-		private MifarePlus.SessionData Sessiondata;
+		private SessionData Sessiondata;
 
-		public MifarePlus (Dalsavan.RFID.HF.Reader reader) : base (reader)
+		public MifarePlus (Reader reader) : base (reader)
 		{
-			this.Sessiondata = new MifarePlus.SessionData ();
+			this.Sessiondata = new SessionData ();
 		}
 
 		public byte[] WritePerso (byte sector, byte keytype, params byte[] keydata)
@@ -152,8 +152,8 @@ namespace Dalsavan.RFID.HF
 			}
 
 			// Rotates RndB by Length-1 positions before sending it back with RndA.
-			byte[] rndArotated = Tool.Rotate (RndB, RndB.Length - 1);
-			byte[] cipher = Tool.Concatenate (RndA, rndArotated);
+			byte[] rndBrotated = Tool.Rotate (RndB, RndB.Length - 1);
+			byte[] cipher = Tool.Concatenate (RndA, rndBrotated);
 			cipher = this.EncryptAes (Kx, cipher);
 
 			byte[] command = new byte[1];
@@ -499,13 +499,13 @@ namespace Dalsavan.RFID.HF
 			Aes Cipher = new Aes (Aes.KeySize.Bits128, Kx);
 			for (int i = 1; i <= nBlocks; i++) {
 				CurrBlock = new byte[nSizeBlock];
-				if (i == nBlocks && padding != false) {
+				if (i == nBlocks && padding) {
 					Array.Copy (m, (i - 1) * nSizeBlock, CurrBlock, 0, restLength);
 					// A partial last block is padded with 0x80 followed by zeros and then takes
 					// k2. A full last block takes k1.
-					CurrBlock [restLength] = (byte)0x80;
+					CurrBlock [restLength] = 0x80;
 				} else {
-					Array.Copy (m, (i - 1) * nSizeBlock, CurrBlock, 0, 16);
+					Array.Copy (m, (i - 1) * nSizeBlock, CurrBlock, 0, nSizeBlock);
 				}
 				if (i == nBlocks) {
 					if (padding) {
@@ -640,17 +640,17 @@ namespace Dalsavan.RFID.HF
 			Array.Copy (RndB, 7, RndBLo7, 0, 5);
 			Array.Copy (RndA, 0, RndAHi0, 0, 5);
 			Array.Copy (RndB, 0, RndBHi0, 0, 5);
-			byte[] RndALo11To5Xor = Tool.Xor (RndALo4, RndBLo4);
-			byte[] RndAHi0To5Xor = Tool.Xor (RndAHi0, RndBHi0);
-			if (RndALo11To5Xor.Length <= 0 || RndAHi0To5Xor.Length <= 0) {
+			byte[] RndLo4Xor = Tool.Xor (RndALo4, RndBLo4);
+			byte[] RndHi0Xor = Tool.Xor (RndAHi0, RndBHi0);
+			if (RndLo4Xor.Length <= 0 || RndHi0Xor.Length <= 0) {
 				return false;
 			}
 			Kenc = Tool.Concatenate (RndALo11, RndBLo11);
-			Kenc = Tool.Concatenate (Kenc, RndALo11To5Xor);
+			Kenc = Tool.Concatenate (Kenc, RndLo4Xor);
 			Kenc = Tool.Concatenate (Kenc, new byte[]{ 0x11 });
 
 			Kmac = Tool.Concatenate (RndALo7, RndBLo7);
-			Kmac = Tool.Concatenate (Kmac, RndAHi0To5Xor);
+			Kmac = Tool.Concatenate (Kmac, RndHi0Xor);
 			Kmac = Tool.Concatenate (Kmac, new byte[]{ 0x22 });
 			Kenc = this.EncryptAes (Kx, Kenc);
 			Kmac = this.EncryptAes (Kx, Kmac);
@@ -724,7 +724,7 @@ namespace Dalsavan.RFID.HF
 				return false;
 			} else if (result.Length <= 0) {
 				return false;
-			} else if (result [0] != (byte)0x90) {
+			} else if (result [0] != 0x90) {
 				return false;
 			}
 			return true;
@@ -748,7 +748,7 @@ namespace Dalsavan.RFID.HF
 			}
 			Aes Cipher = new Aes(Aes.KeySize.Bits128, Kx);
 			Cipher.IV = Sessiondata.IV;
-			byte[] plain = new byte[cipher.Length];
+			byte[] plain;
 			// The IV comes from Sessiondata, so the caller must set the right IV layout before
 			// every decrypt.
 			Cipher.InvCipherChained (cipher, out plain);
@@ -765,7 +765,7 @@ namespace Dalsavan.RFID.HF
 			}
 			Aes Cipher = new Aes(Aes.KeySize.Bits128, Kx);
 			Cipher.IV = Sessiondata.IV;
-			byte[] cipher = new byte[plain.Length];
+			byte[] cipher;
 			Cipher.CipherChained (plain, out cipher);
 			//Do not reset IV as cipher block chaning is used (Default)	
 			return cipher;
